@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 namespace QualeRen.Windows.Helpers;
-public enum DocumentAction { Document, Edit, SignIn, Close, Published, Blocked, External, Lesson, Profile, Post }
 public sealed record DocumentDecision(DocumentAction Action, string? PostId=null, System.Uri? External=null, string? LessonId=null, string? AccountId=null);
 public static class NativeDocumentPolicy
 {

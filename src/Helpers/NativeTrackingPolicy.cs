@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 namespace QualeRen.Windows.Helpers;
-public enum TrackingAction { Close, Tracking, Lesson, Export, External, Blocked }
 public sealed record TrackingDecision(TrackingAction Action,string? ModelId=null,System.Uri? External=null);
 public static class NativeTrackingPolicy
 {
