@@ -40,7 +40,7 @@ public sealed class LoginViewModel : ObservableObject
         {
             var result = await _services.Auth.LoginAsync(
                 email.Trim(), password, deviceCode, cancellationToken);
-            if (result.Outcome == LoginOutcome.Success)
+            if (result.Outcome == LoginOutcome.SignedIn)
             {
                 // The key sync runs only after a successful login with a known user; it is
                 // awaited, so a throw there turns an accepted login into a null result with an

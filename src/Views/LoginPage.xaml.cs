@@ -214,7 +214,7 @@ public sealed partial class LoginPage : Page
             ShowError(_viewModel.Error);
             return;
         }
-        if (result.Outcome == Services.LoginOutcome.NeedsDeviceCode)
+        if (result.Outcome == Services.LoginOutcome.NewDevice)
         {
             // If no code was sent, the credentials panel stays visible so the user can try again.
             if (!result.Sent)
