@@ -696,9 +696,9 @@ public static partial class StubApi
                 nextCursor = start + Page < ordered.Count ? page[^1].Id : null
             });
         });
-        Handle(api, "POST", "messages/read", store, (context, body) =>
+        Handle(api, "POST", "messages/read", store, (context, _) =>
         {
-            var user = Owner(context, store, Str(body, "accountId"));
+            var user = User(context, store);
             foreach (var message in user.Messages) message.Read = true;
             return Results.Json(new { ok = true, unread = 0 });
         });
