@@ -1,5 +1,6 @@
 using System;
 using Microsoft.UI.Xaml;
+using QualeRen.Windows.Models;
 
 namespace QualeRen.Windows;
 
@@ -20,6 +21,30 @@ public partial class App : Application
     public AppServices Services { get; private set; } = null!;
 
     public MainWindow Shell => _window ?? throw new InvalidOperationException("The main window is not ready.");
+
+    /// <summary>
+    /// Saves the language; the sidebar and the settings page are rebuilt in it.
+    /// </summary>
+    public async void ApplyLanguage(string language)
+    {
+        await Services.Settings.SetLanguageAsync(language);
+        Shell.UpdateChrome();
+        Services.Navigation.ShowSettings("general");
+    }
+
+    public async void ApplyTheme(AppearancePreference theme)
+    {
+        await Services.Settings.SetThemeAsync(theme);
+        Shell.ApplyTheme(theme);
+    }
+
+    /// <summary>
+    /// Re-reads the unread count for the sidebar badge; the alert poller follows the setting by
+    /// itself.
+    /// </summary>
+    public void RefreshMessageAwareness() => _ = Services.Auth.RefreshUnreadAsync();
+
+    public Task RefreshProfileDataAsync() => Services.Auth.RefreshAsync(true);
 
     protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {

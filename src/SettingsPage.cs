@@ -62,9 +62,9 @@ public sealed partial class SettingsPage:Page{
         _detailPane.Children.Add(NativeForms.Card(T("Course Learning Records","课程学习记录备份","Registros de aprendizaje"),
             NativeForms.Text(T("Export your saved and completed lessons as JSON, import an existing backup, or clear local records.","将已收藏和已完成的课程导出为 JSON 备份，导入已有备份，或清空记录。","Exporta tus lecciones guardadas y completadas en JSON, importa una copia o borra los registros."),"BodyMutedText"),
             NativeForms.Row(
-                NativeForms.Button(T("Export JSON","导出 JSON","Exportar JSON"), ExportLearningJsonAsync),
-                NativeForms.Button(T("Import JSON","导入 JSON","Importar JSON"), ImportLearningJsonAsync),
-                NativeForms.Button(T("Clear learning records","清空学习记录","Borrar registros"), ClearLearningRecordsAsync, destructive:true)
+                NativeForms.Button(T("Export JSON","导出 JSON","Exportar JSON"), ExportLearning),
+                NativeForms.Button(T("Import JSON","导入 JSON","Importar JSON"), ImportLearning),
+                NativeForms.Button(T("Clear learning records","清空学习记录","Borrar registros"), ClearLearningRecordsAsync, danger:true)
             )
         ));
 

@@ -39,7 +39,10 @@ public static class BlockRenderer
         _ => new BlockItem { Kind = BlockKind.Paragraph, Text = TextOf(block) }
     }).ToList();
 
-    private static string PlainText(JsonElement blocks) => string.Join(" ", Blocks(blocks).Select(TextOf).Where(text => text.Length > 0));
+    /// <summary>
+    /// The text of a block list, blocks joined by a space.
+    /// </summary>
+    public static string PlainText(JsonElement blocks) => string.Join(" ", Blocks(blocks).Select(TextOf).Where(text => text.Length > 0));
 
     private static IEnumerable<JsonElement> Blocks(JsonElement blocks)
         => blocks.ValueKind == JsonValueKind.Array ? blocks.EnumerateArray().Where(block => block.ValueKind == JsonValueKind.Object) : [];

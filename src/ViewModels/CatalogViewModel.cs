@@ -331,7 +331,7 @@ public sealed class CatalogViewModel : ObservableObject
     {
         try
         {
-            var resource = await _services.Catalog.Offline.ReadAsync("https://offline.qualeren.invalid" + path);
+            var resource = await _services.Catalog.Offline.ReadAsync("https://offline.qualeren.invalid" + path, "GET");
             if (resource is null || !resource.Type.StartsWith("image/", StringComparison.Ordinal)) return;
             using var stream = new MemoryStream(resource.Bytes, false).AsRandomAccessStream();
             if (resource.Type == "image/svg+xml")

@@ -119,13 +119,13 @@ public sealed class ForumViewModel : ObservableObject
                 // 搜索框里直接输入 #标签 也算过滤该标签。
                 var byTag = query.TrimStart('#');
                 var result = await _services.Forum.GetFeedAsync(
-                    before: null,
-                    offset: Scope == "discover" ? 0 : null,
-                    author: null,
+                    section: "",
+                    before: Scope == "discover" ? 0 : null,
+                    authorId: null,
                     limit: 20,
                     cancellationToken: cancellationToken,
-                    feedType: Scope == "discover" ? "discover" : null,
-                    sessionSeed: Scope == "discover" ? _discoverSeed : null,
+                    feedMode: Scope == "discover" ? "discover" : null,
+                    seed: Scope == "discover" ? _discoverSeed : null,
                     tag: byTag);
                 PopulateFromFeed(result);
             }
@@ -144,12 +144,12 @@ public sealed class ForumViewModel : ObservableObject
             {
                 var result = await _services.Forum.GetFeedAsync(
                     cancellationToken: cancellationToken,
-                    before: null,
-                    offset: Scope == "discover" ? 0 : null,
-                    author: Scope == "mine" ? _services.Auth.CurrentUser?.Id : null,
+                    section: "",
+                    before: Scope == "discover" ? 0 : null,
+                    authorId: Scope == "mine" ? _services.Auth.CurrentUser?.Id : null,
                     limit: 20,
-                    feedType: Scope == "discover" ? "discover" : null,
-                    sessionSeed: Scope == "discover" ? _discoverSeed : null,
+                    feedMode: Scope == "discover" ? "discover" : null,
+                    seed: Scope == "discover" ? _discoverSeed : null,
                     tag: string.IsNullOrWhiteSpace(_activeTag) ? null : _activeTag);
                 PopulateFromFeed(result);
             }
@@ -235,12 +235,12 @@ public sealed class ForumViewModel : ObservableObject
             var tag = string.IsNullOrWhiteSpace(_activeTag) ? null : _activeTag;
             var result = await _services.Forum.GetFeedAsync(
                 cancellationToken: cancellationToken,
-                before: null,
-                offset: _cursor,
-                author: Scope == "mine" ? _services.Auth.CurrentUser?.Id : null,
+                section: "",
+                before: _cursor,
+                authorId: Scope == "mine" ? _services.Auth.CurrentUser?.Id : null,
                 limit: 20,
-                feedType: Scope == "discover" ? "discover" : null,
-                sessionSeed: Scope == "discover" ? _discoverSeed : null,
+                feedMode: Scope == "discover" ? "discover" : null,
+                seed: Scope == "discover" ? _discoverSeed : null,
                 tag: tag);
             foreach (var post in result.Posts)
             {

@@ -204,6 +204,25 @@ namespace QualeRen.Windows.ViewModels
                 foreach (var reply in pair.Value) Comments.Add(ToItem(reply, byId, 1));
         }
 
+        private CommentItem ToItem(CommentDto comment, IReadOnlyDictionary<string, CommentDto> byId, int depth)
+        {
+            var language = _services.Settings.Language;
+            var deleted = comment.DeletedAt is not null;
+            // A reply names the comment it answers when that comment is loaded.
+            var replyTo = comment.ParentId is not null && byId.TryGetValue(comment.ParentId, out var parent) ? L.ReplyTo(parent.Author.Name) : "";
+            return new CommentItem
+            {
+                Id = comment.Id,
+                AuthorName = comment.Author.Name,
+                Initials = Format.Initials(comment.Author.Name),
+                TimeText = Format.RelativeTime(comment.CreatedAt, language),
+                Body = deleted ? L.DeletedComment : BlockRenderer.PlainText(comment.Blocks),
+                Depth = depth,
+                ReplyToLabel = replyTo,
+                Deleted = deleted
+            };
+        }
+
         private static string RootId(CommentDto comment, IReadOnlyDictionary<string, CommentDto> byId)
         {
             var current = comment;

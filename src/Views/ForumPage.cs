@@ -33,7 +33,7 @@ namespace QualeRen.Windows.Views
             }
             else
             {
-                await _viewModel.LoadAsync(reset: true);
+                await _viewModel.LoadAsync(refresh: true);
             }
             UpdateState();
         }
@@ -67,7 +67,7 @@ namespace QualeRen.Windows.Views
 
         private async global::System.Threading.Tasks.Task ReloadAsync()
         {
-            await _viewModel.LoadAsync(reset: true);
+            await _viewModel.LoadAsync(refresh: true);
             UpdateState();
         }
 

@@ -111,7 +111,7 @@ public sealed partial class LessonPage : Page
         CatalogModelDto? lesson;
         try
         {
-            var models = await _services.Catalog.GetModelsAsync(token: token);
+            var models = await _services.Catalog.GetModelsAsync(cancellationToken: token);
             token.ThrowIfCancellationRequested();
             lesson = models.FirstOrDefault(candidate => candidate.Id == id);
         }

@@ -260,11 +260,11 @@ public sealed class ManagementPage : Page
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var badgeRow = NativeForms.Row(
-            NativeForms.Pill(kindLabel, isInk: post.Kind == "article"),
-            NativeForms.Pill(langLabel, outlined: true));
+            NativeForms.Pill(kindLabel, accent: post.Kind == "article"),
+            NativeForms.Pill(langLabel));
         if (post.Pinned)
         {
-            badgeRow.Children.Add(NativeForms.Pill(T("Pinned", "置顶", "Fijado"), isInk: true));
+            badgeRow.Children.Add(NativeForms.Pill(T("Pinned", "置顶", "Fijado"), accent: true));
         }
         var left = NativeForms.Stack(
             badgeRow,

@@ -117,11 +117,11 @@ public sealed partial class MessagesPage : Page
                     case DocumentAction.Post when decision.PostId != null:
                         nav.OpenPost(decision.PostId);
                         return;
-                    case DocumentAction.Lesson when decision.ModelId != null:
-                        nav.OpenLesson(decision.ModelId);
+                    case DocumentAction.Lesson when decision.LessonId != null:
+                        nav.OpenLesson(decision.LessonId);
                         return;
-                    case DocumentAction.Profile when decision.Handle != null:
-                        nav.OpenPublicProfile(decision.Handle);
+                    case DocumentAction.Profile when decision.AccountId != null:
+                        nav.OpenPublicProfile(decision.AccountId);
                         return;
                     default:
                         // Links are launched only if IsSafeExternal accepts them; otherwise the

@@ -74,7 +74,7 @@ public sealed class ProfilePage : Page
 
         var uploadBanner = new Func<Task>(async () => await _screen.RunAsync(async (account, ct) =>
         {
-            var bytes = await ProfileImage.PickAsync(cropSquare: true, ct);
+            var bytes = await ProfileImage.PickAsync(banner: true, ct);
             // Checked after the picker returns, because the user may have signed out or switched
             // accounts while the dialog was open.
             _services.Account.RequireAccount(account, ct);
@@ -149,7 +149,7 @@ public sealed class ProfilePage : Page
             NativeForms.Hairline(),
             NativeForms.Row(avatar, NativeForms.Stack(
                 NativeForms.Row(
-                    NativeForms.Button(T("Choose & crop photo", "选择并裁剪头像", "Elegir y recortar foto"), uploadAvatar, filled: true),
+                    NativeForms.Button(T("Choose & crop photo", "选择并裁剪头像", "Elegir y recortar foto"), uploadAvatar, primary: true),
                     NativeForms.Button(T("Remove photo", "移除头像", "Quitar foto"), removeAvatar)),
                 NativeForms.Text(T("Supports JPEG, PNG, WebP and GIF with interactive circular zoom.",
                     "支持 JPEG、PNG、WebP 与 GIF 交互式圆形缩放裁剪。",
@@ -157,9 +157,9 @@ public sealed class ProfilePage : Page
                     "MetaText")))));
 
         // ── Identity & demographics ────────────────────────────────────
-        var name = NativeForms.Field(T("Display name", "昵称", "Nombre visible"), profile.Name, max: 32);
+        var name = NativeForms.Field(T("Display name", "昵称", "Nombre visible"), profile.Name, maxLength: 32);
         var handle = NativeForms.Field(T("User ID (@handle)", "用户 ID（@handle）", "Identificador (@usuario)"),
-            profile.Handle ?? "", max: 40, placeholder: "@handle");
+            profile.Handle ?? "", maxLength: 40, placeholder: "@handle");
         var handleStatus = NativeForms.Text("", "MetaText");
         handleStatus.Visibility = Visibility.Collapsed;
         handle.TextChanged += async (_, _) =>
@@ -202,7 +202,7 @@ public sealed class ProfilePage : Page
         // An unparsable or missing stored date leaves the picker empty instead of failing the
         // page.
         if (DateTimeOffset.TryParse(profile.BirthDate, out var parsedBirth)) birth.Date = parsedBirth;
-        var region = NativeForms.Field(T("Region", "地区", "Región"), profile.Region ?? "", max: 40);
+        var region = NativeForms.Field(T("Region", "地区", "Región"), profile.Region ?? "", maxLength: 40);
         var gender = Options(T("Gender", "性别", "Género"), profile.Gender,
             ("", T("Not set", "未填写", "Sin especificar")),
             ("male", T("Male", "男", "Hombre")),
@@ -275,14 +275,14 @@ public sealed class ProfilePage : Page
             avatar.ProfilePicture = UriPolicy.ProfileImageUri(profile.AvatarUrl) is { } u ? new BitmapImage(u) : null!;
             // The cached session is refreshed after saving so other screens pick up the new name,
             // handle and avatar.
-            await _services.Auth.RefreshAsync(invalidateCached: true);
+            await _services.Auth.RefreshAsync(force: true);
             // Checked again after the awaits, so the success status is not shown if the signed-in
             // account changed while saving.
             _services.Account.RequireAccount(account, ct);
             _screen.Status(T("Profile saved.", "资料已保存。", "Perfil guardado."));
         };
         _screen.Body.Children.Add(NativeForms.Row(
-            NativeForms.Button(T("Save profile", "保存资料", "Guardar perfil"), () => _screen.RunAsync(save), filled: true),
+            NativeForms.Button(T("Save profile", "保存资料", "Guardar perfil"), () => _screen.RunAsync(save), primary: true),
             NativeForms.Button(T("View public profile", "查看公开主页", "Ver perfil público"), () =>
             {
                 // With no handle set there is no public profile address to open, so the button

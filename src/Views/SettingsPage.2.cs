@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using QualeRen.Windows.Controls;
-using QualeRen.Windows.Core;
 using QualeRen.Windows.Helpers;
 using QualeRen.Windows.Models;
 using Microsoft.UI.Xaml;
@@ -193,7 +192,7 @@ public sealed partial class SettingsPage
             footer.Children.Add(NativeForms.Button(T("Sign out other devices", "退出其他所有设备", "Cerrar sesión en otros dispositivos"), async () =>
             {
                 if (!await NativeForms.ConfirmAsync(this, T("Sign out every other device?", "退出所有其他设备？", "¿Cerrar sesión en todos los demás?"), null, T("Sign out others", "退出其他设备", "Cerrar otros"), T("Cancel", "取消", "Cancelar"))) return;
-                await RunGuardedAsync(async (id, ct) => { await _services.Account.RemoveAllDevicesAsync(id, ct); await LoadCategoryAsync(); });
+                await RunGuardedAsync(async (id, ct) => { foreach (var other in otherDevices) await _services.Account.RemoveDeviceAsync(id, other.Id, ct); if (devices.Unmatched > 0) await _services.Account.RemoveDeviceAsync(id, null, ct); await LoadCategoryAsync(); });
             }));
         _detailPane.Children.Add(NativeForms.Card(
             T($"Signed-in Devices ({devices.Devices.Count})", $"已登录设备（{devices.Devices.Count}）", $"Dispositivos conectados ({devices.Devices.Count})"),

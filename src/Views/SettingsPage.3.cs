@@ -78,7 +78,7 @@ public sealed partial class SettingsPage : Page
         if (AddSignInPromptIfNeeded()) return;
         // The account id is captured once so every request below uses the same account.
         var accountId = _accountId;
-        var user = _services.Auth.CurrentUser;
+        user = _services.Auth.CurrentUser!;
         ProfileDto? profile = null;
         // A failed profile fetch is swallowed on purpose; the page still renders from the cached
         // user.
@@ -100,10 +100,10 @@ public sealed partial class SettingsPage : Page
         var stack = NativeForms.Stack(emailInfo);
         if (!verified)
         {
-            var verifyCodeBox = NativeForms.Field(T("6-digit email verification code", "6 位邮箱验证码", "Código de 6 dígitos"), "", 6, "");
+            verifyCodeBox = NativeForms.Field(T("6-digit email verification code", "6 位邮箱验证码", "Código de 6 dígitos"), "", 6, "");
             stack.Children.Add(NativeForms.Row(
-                NativeForms.Button(T("Send verification code", "发送验证码", "Enviar código"), SendEmailCode),
-                NativeForms.Button(T("Verify email", "确认验证", "Verificar correo"), async () => { await _services.Auth.VerifyEmailAsync(verifyCodeBox.Text); await RenderAccount(token); }, true, false)
+                NativeForms.Button(T("Send verification code", "发送验证码", "Enviar código"), () => RunGuardedAsync(SendEmailVerificationCodeAsync)),
+                NativeForms.Button(T("Verify email", "确认验证", "Verificar correo"), VerifyEmailGuardedAsync, true, false)
             ));
             stack.Children.Add(verifyCodeBox);
         }
@@ -111,9 +111,9 @@ public sealed partial class SettingsPage : Page
         // needs the current password.
         if (user.HasPassword != false)
         {
-            var newEmailBox = NativeForms.Field(T("Change email address", "更换绑定邮箱", "Cambiar correo electrónico"), "", 254, user.Email);
-            var emailPassBox = new PasswordBox { Header = T("Current password", "当前密码", "Contraseña actual"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
-            var changeExpander = new Expander { Header = T("Update email address", "修改邮箱地址", "Actualizar dirección de correo"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = NativeForms.Stack(newEmailBox, emailPassBox, NativeForms.Button(T("Save email", "保存新邮箱", "Guardar correo"), async () => { await _services.Account.ChangeEmailAsync(emailPassBox.Password, newEmailBox.Text); ShowStatus(T("Email updated.", "邮箱已更新。", "Correo actualizado."), false); await RenderAccount(token); }, true, false)) };
+            newEmailBox = NativeForms.Field(T("Change email address", "更换绑定邮箱", "Cambiar correo electrónico"), "", 254, user.Email);
+            emailPassBox = new PasswordBox { Header = T("Current password", "当前密码", "Contraseña actual"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
+            var changeExpander = new Expander { Header = T("Update email address", "修改邮箱地址", "Actualizar dirección de correo"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = NativeForms.Stack(newEmailBox, emailPassBox, NativeForms.Button(T("Save email", "保存新邮箱", "Guardar correo"), ChangeEmailGuardedAsync, true, false)) };
             stack.Children.Add(changeExpander);
         }
         // The subscription toggle is optional; if its fetch fails the card is built without it.
@@ -130,20 +130,20 @@ public sealed partial class SettingsPage : Page
 
         // Same rule as above: only an explicit false counts as a passwordless account.
         var hasPassword = user.HasPassword != false;
-        var currentPass = new PasswordBox { Header = T("Current password", "当前密码", "Contraseña actual"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
-        var passCode = NativeForms.Field(T("Email verification code", "邮件验证码", "Código por correo"), "", 6, "");
-        var nextPass = new PasswordBox { Header = T("New password (8–128 characters)", "新密码（8–128 个字符）", "Nueva contraseña (8–128 caracteres)"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
-        var repeatPass = new PasswordBox { Header = T("Repeat new password", "再次输入新密码", "Repetir nueva contraseña"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
+        currentPass = new PasswordBox { Header = T("Current password", "当前密码", "Contraseña actual"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
+        passCode = NativeForms.Field(T("Email verification code", "邮件验证码", "Código por correo"), "", 6, "");
+        nextPass = new PasswordBox { Header = T("New password (8–128 characters)", "新密码（8–128 个字符）", "Nueva contraseña (8–128 caracteres)"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
+        repeatPass = new PasswordBox { Header = T("Repeat new password", "再次输入新密码", "Repetir nueva contraseña"), MaxLength = 128, Style = NativeForms.Style("FieldPasswordStyle") };
         var passStack = NativeForms.Stack(NativeForms.Text(T("Changing your password signs out other sessions and automatically re-wraps your account-mode encrypted message key.", "修改密码会退出其他登录设备，并自动重新封装账号模式的私信加密密钥。", "Cambiar la contraseña cierra otras sesiones y vuelve a proteger automáticamente tu clave de mensajes."), "BodyMutedText"));
         // Accounts with a password confirm with the current one; passwordless accounts instead
         // request and enter an emailed code.
         if (hasPassword) passStack.Children.Add(currentPass);
-        else { passStack.Children.Add(NativeForms.Button(T("Send email code to set password", "发送验证码以设置密码", "Enviar código para crear contraseña"), SendEmailCode)); passStack.Children.Add(passCode); }
+        else { passStack.Children.Add(NativeForms.Button(T("Send email code to set password", "发送验证码以设置密码", "Enviar código para crear contraseña"), () => RunGuardedAsync(SendVerifyCodeAsync))); passStack.Children.Add(passCode); }
         passStack.Children.Add(nextPass);
         passStack.Children.Add(repeatPass);
         // Exactly one of current password or email code is sent, the other as null. The stored
         // secret is cleared only when an existing password was changed, not when one is first set.
-        passStack.Children.Add(NativeForms.Button(hasPassword ? T("Update password", "更新密码", "Actualizar contraseña") : T("Set password", "设置密码", "Crear contraseña"), async () => { await _services.Auth.ChangePasswordAsync(hasPassword ? currentPass.Password : null, hasPassword ? null : passCode.Text, nextPass.Password, repeatPass.Password); if (hasPassword) _services.Auth.ClearSecret(user.Uid); await RenderAccount(token); }, true, false));
+        passStack.Children.Add(NativeForms.Button(hasPassword ? T("Update password", "更新密码", "Actualizar contraseña") : T("Set password", "设置密码", "Crear contraseña"), () => RunGuardedAsync(ChangePasswordAsync), true, false));
         _detailPane.Children.Add(NativeForms.Card(T("Password", "密码管理", "Contraseña"), passStack));
 
         // When Verified is true, the badge text shows the profile's Verification value.
@@ -151,10 +151,10 @@ public sealed partial class SettingsPage : Page
         _detailPane.Children.Add(NativeForms.Card(T("Identity Verification Badge", "身份认证申请", "Insignia de verificación"),
         [
             NativeForms.Text(badgeDetail, "BodyMutedText"),
-            NativeForms.Button(T("Open verification application", "填写认证申请", "Solicitar verificación"), async () => { if (_services.Auth.CurrentUser is null) { await App.CurrentApp.Shell.NavigateAsync("/login?return=/settings"); return; } var dialog = new QualeRen.Windows.Views.VerificationDialog(_services.Account) { XamlRoot = XamlRoot }; await dialog.ShowAsync(); await RenderAccount(token); })
+            NativeForms.Button(T("Open verification application", "填写认证申请", "Solicitar verificación"), async () => { if (_services.Auth.CurrentUser is null) { await App.CurrentApp.Shell.NavigateAsync("/login?return=/settings"); return; } _services.Navigation.OpenVerification(); })
         ]));
 
-        var appealReason = new TextBox { Header = T("Appeal reason (10–2,000 characters)", "申诉说明（10–2000 字）", "Motivo de apelación (10–2000 caracteres)"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 84, MaxLength = 2000, Style = NativeForms.Style("FieldBoxStyle") };
+        appealReason = new TextBox { Header = T("Appeal reason (10–2,000 characters)", "申诉说明（10–2000 字）", "Motivo de apelación (10–2000 caracteres)"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 84, MaxLength = 2000, Style = NativeForms.Style("FieldBoxStyle") };
         var appealExpander = new Expander
         {
             Header = T("Moderation appeal", "处罚申诉", "Apelación de moderación"),
@@ -163,19 +163,18 @@ public sealed partial class SettingsPage : Page
             Content = NativeForms.Stack(
                 NativeForms.Text(T($"Submit an appeal for UID {user.Uid} if your account received a moderation penalty.", $"如果账号（UID {user.Uid}）收到社区处罚，可在此提交复核申诉。", $"Envía una apelación para UID {user.Uid} si tu cuenta recibió una sanción."), "BodyMutedText"),
                 appealReason,
-                NativeForms.Button(T("Submit appeal", "提交申诉", "Enviar apelación"), async () => { await _services.Account.SubmitAppealAsync(user.Uid, appealReason.Text); appealReason.Text = ""; ShowStatus(T("Appeal submitted for review.", "申诉已提交，我们会尽快复核。", "Apelación enviada para revisión."), false); })
+                NativeForms.Button(T("Submit appeal", "提交申诉", "Enviar apelación"), () => RunGuardedAsync(SubmitAppealAsync))
             )
         };
         _detailPane.Children.Add(appealExpander);
 
         // Deletion takes two steps: the code box and final button stay hidden until a code has
         // been requested.
-        var deleteCodeBox = NativeForms.Field(T("6-digit deletion confirmation code", "6 位注销确认验证码", "Código de confirmación de 6 dígitos"), "", 6, "");
-        var deleteStep2 = new StackPanel { Spacing = 10, Visibility = Visibility.Collapsed };
+        deleteCodeBox = NativeForms.Field(T("6-digit deletion confirmation code", "6 位注销确认验证码", "Código de confirmación de 6 dígitos"), "", 6, "");
+        deleteStep2 = new StackPanel { Spacing = 10, Visibility = Visibility.Collapsed };
         deleteStep2.Children.Add(deleteCodeBox);
-        // ResetForm runs before the account view is rendered again, after the service has
-        // confirmed deletion.
-        deleteStep2.Children.Add(NativeForms.Button(T("Permanently delete my account", "确认永久注销账号", "Eliminar mi cuenta permanentemente"), async () => { await _services.Auth.ConfirmDeleteAccountAsync(deleteCodeBox.Text); ResetForm(); await RenderAccount(token); }, false, destructive: true));
+        // DeleteAccountAsync asks once more before sending the code.
+        deleteStep2.Children.Add(NativeForms.Button(T("Permanently delete my account", "确认永久注销账号", "Eliminar mi cuenta permanentemente"), DeleteAccountAsync, false, danger: true));
         var deleteExpander = new Expander
         {
             Header = T("Delete account", "注销账号", "Eliminar cuenta"),
@@ -183,42 +182,10 @@ public sealed partial class SettingsPage : Page
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Content = NativeForms.Stack(
                 NativeForms.Text(T("Account deletion requires a 6-digit email confirmation code. Once confirmed, your data cannot be recovered.", "注销账号需通过邮箱 6 位验证码确认；执行后数据不可恢复。", "La eliminación requiere un código de 6 dígitos enviado a tu correo y es irreversible."), "BodyMutedText"),
-                NativeForms.Button(T("Send deletion confirmation code", "发送注销验证码", "Enviar código de confirmación"), async () => { await _services.Auth.RequestAccountDeletionAsync(deleteCodeBox.Text); deleteStep2.Visibility = Visibility.Visible; }, false, destructive: true),
+                NativeForms.Button(T("Send deletion confirmation code", "发送注销验证码", "Enviar código de confirmación"), () => RunGuardedAsync(SendDeleteCodeAsync), false, danger: true),
                 deleteStep2
             )
         };
         _detailPane.Children.Add(deleteExpander);
-    }
-
-    /// <summary>
-    /// Asks for confirmation and then revokes the device by its Label. currentLabel is not read
-    /// here.
-    /// </summary>
-    private async Task DeleteDevice(DeviceDto device, string currentLabel)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = T("Remove login device", "退出登录设备", "Retirar dispositivo"),
-            Content = T($"“{device.Name}” will be signed out of QualeRen. This action cannot be undone.", $"“{device.Name}”将退出 QualeRen，操作不可撤销。", $"“{device.Name}” cerrará su sesión en QualeRen. Esta acción no se puede deshacer."),
-            PrimaryButtonText = T("Remove", "退出登录", "Retirar"),
-            CloseButtonText = T("Cancel", "取消", "Cancelar"),
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        try
-        {
-            await _services.Account.RevokeDeviceAsync(device.Label);
-            ShowStatus(T("Login device removed.", "已移除对应登录设备", "Dispositivo retirado."), false);
-            // Fresh tokens are used because this runs outside any page render and has no token to
-            // cancel. The account and security views are both rendered again so the device lists
-            // match.
-            await RenderAccount(new CancellationToken());
-            await RenderSecurity(new CancellationToken());
-        }
-        catch (Exception error)
-        {
-            ShowStatus(error.Message, true);
-        }
     }
 }

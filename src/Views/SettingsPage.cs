@@ -64,7 +64,7 @@ public sealed partial class SettingsPage : Page
             NativeForms.Button(T("Check for updates", "检查课程更新", "Buscar actualizaciones"), async () =>
             {
                 // force: true asks for a check even when one would otherwise be skipped.
-                await _services.Catalog.CheckForCatalogUpdatesAsync(force: true);
+                await _services.Catalog.ContentUpdates.RefreshAsync(_services.Catalog.Offline);
                 offlineStatus.Text = OfflineBundleDescription();
                 // After a check, the notification status line is reused to report the update
                 // result, which replaces the notification text.
@@ -102,8 +102,8 @@ public sealed partial class SettingsPage : Page
             ? user.Locale
             : _services.Settings.Language;
         var visibilityCard = NativeForms.Stack(
-            AccountToggle(T("Hide me from friend search", "不允许通过好友搜索找到我", "Ocultarme en la búsqueda de amigos"), user.FriendSearchHidden == true, (id, value, cancellation) => _services.Account.SetPrivacyAsync(id, friendSearchHidden: value, hideOtherLanguage: null, null, null, cancellation)),
-            AccountToggle(T("Hide forum posts written in other languages", "隐藏其他语言的论坛帖子", "Ocultar publicaciones en otros idiomas"), user.HideOtherLanguage == true, (id, value, cancellation) => _services.Account.SetPrivacyAsync(id, friendSearchHidden: null, hideOtherLanguage: value, null, null, cancellation)));
+            AccountToggle(T("Hide me from friend search", "不允许通过好友搜索找到我", "Ocultarme en la búsqueda de amigos"), user.FriendSearchHidden == true, (id, value, cancellation) => SetPrivacyAsync(id, value, cancellation)),
+            AccountToggle(T("Hide forum posts written in other languages", "隐藏其他语言的论坛帖子", "Ocultar publicaciones en otros idiomas"), user.HideOtherLanguage == true, (id, value, cancellation) => SetLocaleAsync(id, preservedLocale, value, cancellation)));
         // If the follow state can't be loaded, the card still appears with just the two privacy
         // toggles.
         try
@@ -118,10 +118,8 @@ public sealed partial class SettingsPage : Page
             {
                 try
                 {
-                    var updated = await _services.Account.UpdateFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
-                    // Each update sends both flags together, and the server's answer is applied to
-                    // both switches.
-                    followingToggle.IsOn = updated.ShowFollowing; followersToggle.IsOn = updated.ShowFollowers;
+                    // Each update sends both flags together.
+                    await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
                 catch { followingToggle.IsOn = showFollowing; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); throw; }
@@ -130,8 +128,7 @@ public sealed partial class SettingsPage : Page
             {
                 try
                 {
-                    var updated = await _services.Account.UpdateFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
-                    followingToggle.IsOn = updated.ShowFollowing; followersToggle.IsOn = updated.ShowFollowers;
+                    await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
                 catch { followersToggle.IsOn = showFollowers; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); throw; }
@@ -186,7 +183,7 @@ public sealed partial class SettingsPage : Page
                 bool desired = collectToggle.IsOn;
                 try
                 {
-                    var updated = await _services.Account.UpdateLearningPreferencesAsync(accountId, desired, null, null, null);
+                    var updated = (await _services.Account.SetPersonalizationAsync(accountId, "collectActivity", desired)).Preferences;
                     // The confirmed response replaces prefs only on success, so prefs always holds
                     // the last values the server accepted. Syncing is raised around the writes so
                     // they don't loop back into this handler.
@@ -210,7 +207,7 @@ public sealed partial class SettingsPage : Page
                 bool desired = feedToggle.IsOn;
                 try
                 {
-                    var updated = await _services.Account.UpdateLearningPreferencesAsync(accountId, null, desired, null, null);
+                    var updated = (await _services.Account.SetPersonalizationAsync(accountId, "personalizedFeed", desired)).Preferences;
                     syncing = true; prefs = updated; feedToggle.IsOn = prefs.PersonalizedFeed; syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
@@ -227,7 +224,7 @@ public sealed partial class SettingsPage : Page
                 bool desired = foldToggle.IsOn;
                 try
                 {
-                    var updated = await _services.Account.UpdateLearningPreferencesAsync(accountId, null, null, desired, null);
+                    var updated = (await _services.Account.SetPersonalizationAsync(accountId, "foldEarlier", desired)).Preferences;
                     syncing = true; prefs = updated; foldToggle.IsOn = prefs.FoldEarlier; syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
@@ -247,7 +244,7 @@ public sealed partial class SettingsPage : Page
                 if (selection == prefs.Curriculum) return;
                 try
                 {
-                    var updated = await _services.Account.UpdateLearningPreferencesAsync(accountId, null, null, null, selection);
+                    var updated = (await _services.Account.SetPersonalizationAsync(accountId, "curriculum", selection)).Preferences;
                     syncing = true; prefs = updated;
                     // First throws if the server returns a curriculum that is not one of the three
                     // tags listed above.
@@ -268,7 +265,7 @@ public sealed partial class SettingsPage : Page
             _detailPane.Children.Add(NativeForms.Card(
                 T("Learning Personalization", "学习个性化", "Personalización del aprendizaje"),
                 collectToggle, feedToggle, foldToggle, curriculumBox,
-                NativeForms.Button(T("Clear recommendation history", "清除推荐历史", "Borrar historial de recomendaciones"), () => ClearLearningPreferencesAsync(accountId, token))));
+                NativeForms.Button(T("Clear recommendation history", "清除推荐历史", "Borrar historial de recomendaciones"), ClearRecommendationHistoryAsync)));
         }
         catch { }
 
@@ -294,12 +291,13 @@ public sealed partial class SettingsPage : Page
                     var delBtn = NativeForms.Button(T("Delete", "删除", "Eliminar"), async () =>
                     {
                         // Cancelling the dialog changes nothing.
-                        if (!await _services.Dialogs.ConfirmAsync(T("Delete record?", "确认删除？", "¿Eliminar registro?"), T("Delete this survey record?", "删除此测评记录？", "¿Eliminar este registro?")))
+                        if (!await NativeForms.ConfirmAsync(this, T("Delete record?", "确认删除？", "¿Eliminar registro?"), T("Delete this survey record?", "删除此测评记录？", "¿Eliminar este registro?"), T("Delete", "删除", "Eliminar"), T("Cancel", "取消", "Cancelar")))
                             return;
                         await _services.Account.DeleteStemSurveyAsync(accountId, rec.Id, token);
                         await App.CurrentApp.RefreshProfileDataAsync();
-                        // The whole privacy section is rebuilt so the list reflects the deletion.
-                        await RenderPrivacyAsync(token);
+                        // The whole privacy section is rebuilt, on a cleared pane, so the list
+                        // reflects the deletion.
+                        await LoadCategoryAsync();
                     })!;
                     Grid.SetColumn(delBtn, 1);
                     row.Children.Add(delBtn);
@@ -312,7 +310,7 @@ public sealed partial class SettingsPage : Page
             }
         }
         catch { }
-        surveyStack.Children.Add(NativeForms.Button(T("Open STEM Profile Survey", "打开 STEM 画像测评", "Abrir encuesta STEM"), () => Navigate("stemSurvey")));
+        surveyStack.Children.Add(NativeForms.Button(T("Open STEM Profile Survey", "打开 STEM 画像测评", "Abrir encuesta STEM"), OpenDataPrivacyAsync));
         _detailPane.Children.Add(NativeForms.Card(
             T("STEM Profile Survey", "STEM 学习画像测评", "Perfil STEM"), surveyStack));
     }
