@@ -45,7 +45,13 @@ public static partial class StubApi
     }
 
     private static void Handle(RouteGroupBuilder api, string method, string path, StubStore store, Func<HttpContext, JsonObject, IResult> handler)
-        => api.MapMethods(path, [method], (HttpContext context) => Run(context, store, body => handler(context, body)));
+        => api.MapMethods(path, [method], Endpoint(context => Run(context, store, body => handler(context, body))));
+
+    /// <summary>
+    /// Typed so that minimal APIs write the returned result; a plain HttpContext lambda would be
+    /// taken as a RequestDelegate and its result dropped.
+    /// </summary>
+    private static Func<HttpContext, Task<IResult>> Endpoint(Func<HttpContext, Task<IResult>> handler) => handler;
 
     private static string? Str(JsonObject body, string name) => body[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
     private static bool? Flag(JsonObject body, string name) => body[name] is JsonValue value && value.TryGetValue<bool>(out var flag) ? flag : null;
@@ -215,7 +221,7 @@ public static partial class StubApi
                     $"<form method=post><input type=hidden name=request value=\"{escaped}\"><label>Email <input name=email type=email></label><button>Approve</button></form>", "text/html");
             }
         });
-        api.MapPost("auth/client/browser", async (HttpContext context) =>
+        api.MapPost("auth/client/browser", Endpoint(async context =>
         {
             var form = await context.Request.ReadFormAsync();
             lock (store)
@@ -226,7 +232,7 @@ public static partial class StubApi
                 request.AccountId = account.Id;
                 return Results.Content("<p>Approved. Return to the app.</p>", "text/html");
             }
-        });
+        }));
         Handle(api, "POST", "auth/client/poll", store, (context, body) =>
         {
             if (!store.GoogleRequests.TryGetValue(Str(body, "request") ?? "", out var request) || request.ExpiresAt < StubStore.Now)
@@ -250,7 +256,7 @@ public static partial class StubApi
             store.Mail(user.Email, Str(body, "scope") == "password" ? "password" : "email");
             return Ok();
         });
-        api.MapPost("auth/password", (HttpContext context) => Run(context, store, body =>
+        api.MapPost("auth/password", Endpoint(context => Run(context, store, body =>
         {
             var user = Owner(context, store, Str(body, "accountId"));
             var byCode = store.TakeCode(user.Email, "password", Digits(Str(body, "code")));
@@ -262,8 +268,8 @@ public static partial class StubApi
             var current = context.Request.Cookies["axiom_session"];
             foreach (var token in store.Sessions.Where(s => s.Value.AccountId == user.Id && s.Key != current).Select(s => s.Key).ToList()) store.Sessions.Remove(token);
             return Ok();
-        }));
-        api.MapPost("auth/email", (HttpContext context) => Run(context, store, body =>
+        })));
+        api.MapPost("auth/email", Endpoint(context => Run(context, store, body =>
         {
             var user = Owner(context, store, Str(body, "accountId"));
             if (user.Password != Str(body, "currentPassword")) throw new Fail(401, "The current password is not correct.");
@@ -272,7 +278,7 @@ public static partial class StubApi
             user.Email = email;
             user.EmailVerified = false;
             return Ok();
-        }));
+        })));
     }
 
     private static string? HandleProblem(StubStore store, string handle, Account? owner)
@@ -361,7 +367,7 @@ public static partial class StubApi
             store.Appeals.Add((user.Uid, reason));
             return Ok();
         });
-        api.MapPost("verify", async (HttpContext context) =>
+        api.MapPost("verify", Endpoint(async context =>
         {
             if (!context.Request.HasFormContentType) return Error(400, "Send the application as a form.");
             var form = await context.Request.ReadFormAsync();
@@ -377,7 +383,7 @@ public static partial class StubApi
                 }
                 catch (Fail fail) { return Error(fail.Status, fail.Message); }
             }
-        });
+        }));
         Handle(api, "GET", "stem-profile-survey", store, (context, _) =>
         {
             var user = User(context, store);
