@@ -75,7 +75,7 @@ public class AuthJobTests
             foreach (var token in StubServer.Store.Sessions.Where(s => s.Value.AccountId == accountId).Select(s => s.Key).ToList())
                 StubServer.Store.Sessions.Remove(token);
 
-        var error = await Assert.ThrowsAsync<ApiException>(() => services.Account.FriendsAsync(accountId));
+        var error = await Assert.ThrowsAsync<ApiException>(() => services.Api.GetAsync<FriendsResponse>("api/friends"));
         Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
         Assert.False(services.Auth.IsSignedIn);
     }
