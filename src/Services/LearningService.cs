@@ -84,7 +84,8 @@ public sealed class LearningService
                 var response = await _api.PostAsync<LearningUpdateResponse>("api/learning", _slot.Pending[0]);
                 if (UserId != userId) return;
                 if (response?.UserId != userId) throw new InvalidDataException("The server answered for another account.");
-                if (response.Record is { } record) Merge(FromDto(record));
+                // A record cleared here meanwhile is not brought back by the server's echo.
+                if (response.Record is { } record && Find(record.ModelId) is not null) Merge(FromDto(record));
                 _slot.Pending.RemoveAt(0);
                 Save();
             }

@@ -132,7 +132,7 @@ public sealed class MessagesViewModel : ObservableObject
             var raw = match.Value.TrimEnd('.', ',', ';', ':');
             // Relative paths are made absolute against the site host; if parsing fails,
             // PrimaryLink stays null.
-            if (raw.StartsWith('/')) Uri.TryCreate("https://qualeren.example" + raw, UriKind.Absolute, out primaryLink);
+            if (raw.StartsWith('/')) Uri.TryCreate("https://qualeren.com" + raw, UriKind.Absolute, out primaryLink);
             else Uri.TryCreate(raw, UriKind.Absolute, out primaryLink);
         }
         return new MessageItem
