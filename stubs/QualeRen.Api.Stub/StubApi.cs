@@ -22,6 +22,7 @@ public static partial class StubApi
         MapForum(api, store);
         MapLearning(api, store);
         MapMessages(api, store);
+        MapContent(app, store);
         return app;
     }
 
@@ -683,6 +684,23 @@ public static partial class StubApi
             }
             return Results.Json(new { userId = user.Id, record });
         });
+    }
+
+    /// <summary>
+    /// The content host: a release built from the bundled library beside this server.
+    /// </summary>
+    private static void MapContent(WebApplication app, StubStore store)
+    {
+        var bundled = Path.Combine(AppContext.BaseDirectory, "offline");
+        if (File.Exists(Path.Combine(bundled, "manifest.json"))) store.Content = ContentRelease.Build(bundled);
+        var content = app.MapGroup("/downloads/content");
+        IResult Serve(Func<ContentRelease, byte[]?> pick, string type)
+        {
+            lock (store) return store.Content is { } release && pick(release) is { } bytes ? Results.Bytes(bytes, type) : Error(404, "No such content.");
+        }
+        content.MapGet("latest.json", () => Serve(release => release.Descriptor, "application/json"));
+        content.MapGet("manifests/{hash}.json", (string hash) => Serve(release => release.ManifestSha256 == hash ? release.Manifest : null, "application/json"));
+        content.MapGet("files/{hash}", (string hash) => Serve(release => release.Files.GetValueOrDefault(hash), "application/octet-stream"));
     }
 
     private static void MapMessages(RouteGroupBuilder api, StubStore store)

@@ -114,6 +114,10 @@ public sealed class StubStore
     public Dictionary<(string, string), HashSet<string>> DmChoices { get; } = [];
     public List<JsonObject> VerificationApplications { get; } = [];
     public List<(int Uid, string Reason)> Appeals { get; } = [];
+    /// <summary>
+    /// The course-content release; null when no bundled library was found to build it from.
+    /// </summary>
+    public ContentRelease? Content { get; set; }
     private long _sequence;
 
     public static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -11,7 +11,7 @@ namespace QualeRen.Windows.Tests;
 
 /// <summary>
 /// Starts the stand-in API server on a free loopback port before any test runs and points the app
-/// at it (QUALEREN_ORIGIN); app data goes to a fresh folder (XDG_DATA_HOME).
+/// at it (QUALEREN_ORIGIN, and QUALEREN_CONTENT for course content); app data goes to a fresh folder (XDG_DATA_HOME).
 /// </summary>
 internal static class StubServer
 {
@@ -27,6 +27,7 @@ internal static class StubServer
         listener.Stop();
         StubApi.Create(["--urls", origin, "--Logging:LogLevel:Default=Warning"], Store).StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("QUALEREN_ORIGIN", origin);
+        Environment.SetEnvironmentVariable("QUALEREN_CONTENT", origin + "/downloads/content/");
     }
 
     public static string? Code(string email, string purpose)
