@@ -247,20 +247,29 @@ public sealed class AccountScreen
     public bool RequireSignIn()
     {
         if (AccountId is not null) return true;
-        Body.Children.Add(NativeForms.Card(
-            T("Your account", "你的账号", "Tu cuenta"),
-            NativeForms.Text(T("Sign in or create an account to continue.", "登录或创建账号后继续。", "Inicia sesión o crea una cuenta para continuar."), "BodyMutedText"),
-            NativeForms.Button(T("Sign in", "登录", "Iniciar sesión"), () =>
-            {
-                _services.Navigation.OpenLogin(false);
-                return Task.CompletedTask;
-            }, true)));
+        Body.Children.Add(NativeForms.SignInCard(_services));
         return false;
     }
 }
 
 public static class NativeForms
 {
+    /// <summary>
+    /// The card that asks a guest to sign in, in the settings language.
+    /// </summary>
+    public static Border SignInCard(AppServices services)
+    {
+        string T(string en, string zh, string es) => UiText.Pick(services.Settings.Language, en, zh, es);
+        return Card(
+            T("Your account", "你的账号", "Tu cuenta"),
+            Text(T("Sign in or create an account to continue.", "登录或创建账号后继续。", "Inicia sesión o crea una cuenta para continuar."), "BodyMutedText"),
+            Button(T("Sign in", "登录", "Iniciar sesión"), () =>
+            {
+                services.Navigation.OpenLogin(false);
+                return Task.CompletedTask;
+            }, true));
+    }
+
     public static TextBlock Text(string value, string style = "BodyText") => new()
     {
         Text = value,

@@ -1,71 +1,32 @@
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.Web.WebView2.Core;
 using QualeRen.Windows.Helpers;
 
 namespace QualeRen.Windows.Controls;
 
 /// <summary>
-/// The website's knowledge-tracking surface in a WebView2 for the signed-in account. Every
-/// navigation is checked with NativeTrackingPolicy; the export link saves the account's progress
-/// file instead of downloading in the view.
+/// The website's knowledge-tracking surface for the signed-in account. Every navigation is checked
+/// with NativeTrackingPolicy; the export link saves the account's progress file instead of
+/// downloading in the view.
 /// </summary>
-public sealed class NativeTrackingView : Grid, IDisposable
+public sealed class NativeTrackingView : PolicyWebView
 {
-    private readonly AppServices _services;
     private readonly string? _account;
-    private readonly WebView2 _web = new();
-    private bool _disposed;
 
-    public NativeTrackingView(AppServices services, string path)
+    public NativeTrackingView(AppServices services, string path) : base(services)
     {
-        _services = services;
         _account = services.Auth.CurrentUser?.Id;
-        Children.Add(_web);
-        _ = StartAsync(path);
+        if (_account is null) services.Navigation.OpenLogin();
+        else _ = OpenAsync(() => NativeTrackingPolicy.Location(_account, services.Settings.Language, services.Settings.Theme.ToString().ToLowerInvariant(), path));
     }
 
-    private async Task StartAsync(string path)
+    protected override bool LoadsInPlace(Uri? uri)
     {
-        if (_account is null)
-        {
-            _services.Navigation.OpenLogin();
-            return;
-        }
-        try
-        {
-            var location = NativeTrackingPolicy.Location(_account, _services.Settings.Language, _services.Settings.Theme.ToString().ToLowerInvariant(), path);
-            await _web.EnsureCoreWebView2Async();
-            if (_disposed) return;
-            var core = _web.CoreWebView2;
-            core.Settings.AreDevToolsEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            core.Settings.AreHostObjectsAllowed = false;
-            NativeDocumentView.SyncSessionCookies(core, _services);
-            core.NavigationStarting += OnNavigationStarting;
-            core.NewWindowRequested += OnNewWindowRequested;
-            core.Navigate(location.AbsoluteUri);
-        }
-        catch (Exception error) when (!_disposed)
-        {
-            App.CurrentApp.Shell.ShowStatus(error.Message, false);
-        }
-    }
-
-    private void OnNavigationStarting(CoreWebView2 sender, CoreWebView2NavigationStartingEventArgs args)
-    {
-        var decision = Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri)
-            ? NativeTrackingPolicy.Decide(uri, _account!, _services.Auth.CurrentUser?.Id)
-            : new TrackingDecision(TrackingAction.Blocked);
-        if (decision.Action == TrackingAction.Tracking) return;
-        args.Cancel = true;
+        var decision = uri is null ? new TrackingDecision(TrackingAction.Blocked) : NativeTrackingPolicy.Decide(uri, _account!, _services.Auth.CurrentUser?.Id);
+        if (decision.Action == TrackingAction.Tracking) return true;
         Act(decision);
+        return false;
     }
 
-    private void OnNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)
-    {
-        args.Handled = true;
-        if (args.IsUserInitiated && Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri)) Act(NativeTrackingPolicy.Decide(uri, _account!, _services.Auth.CurrentUser?.Id));
-    }
+    protected override void OpenNewWindow(Uri uri) => Act(NativeTrackingPolicy.Decide(uri, _account!, _services.Auth.CurrentUser?.Id));
 
     private void Act(TrackingDecision decision)
     {
@@ -100,18 +61,5 @@ public sealed class NativeTrackingView : Grid, IDisposable
         {
             App.CurrentApp.Shell.ShowStatus(error.Message, false);
         }
-    }
-
-    public void Dispose()
-    {
-        if (_disposed) return;
-        _disposed = true;
-        if (_web.CoreWebView2 is { } core)
-        {
-            core.NavigationStarting -= OnNavigationStarting;
-            core.NewWindowRequested -= OnNewWindowRequested;
-        }
-        _web.Close();
-        Children.Clear();
     }
 }
