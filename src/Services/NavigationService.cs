@@ -16,7 +16,7 @@ public sealed class NavigationService
 
     public void Attach(Frame frame) => _frame = frame;
 
-    public void Navigate(Type page, object? parameter = null) => _frame?.Navigate(page, parameter);
+    private void Navigate(Type page, object? parameter = null) => _frame?.Navigate(page, parameter);
 
     /// <summary>
     /// With nothing to go back to, the forum is the start.
@@ -28,7 +28,7 @@ public sealed class NavigationService
     }
 
     public void ShowForum() => Navigate(typeof(ForumPage));
-    public void ShowCatalog(string? section = null) => Navigate(typeof(CatalogPage), section);
+    public void ShowCatalog() => Navigate(typeof(CatalogPage));
     public void ShowMe() => Navigate(typeof(MePage));
 
     /// <summary>

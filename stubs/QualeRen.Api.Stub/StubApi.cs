@@ -81,7 +81,7 @@ public static partial class StubApi
         return user.Id == accountId ? user : throw new Fail(403, "This request is for another account.");
     }
 
-    private static IResult Ok(object? extra = null) => Results.Json(extra ?? new { ok = true });
+    private static IResult Ok() => Results.Json(new { ok = true });
 
     private static string Digits(string? code) => Regex.Replace(code ?? "", "\\D", "");
 
