@@ -60,7 +60,7 @@ public sealed class CookieStore
             // with no expiry (MinValue) get seven days from now, so they outlive the process. An
             // empty path becomes "/".
             var records = cookies
-                .Where(cookie => !string.IsNullOrEmpty(cookie.Name) && cookie.Domain.Contains("qualeren.example", StringComparison.OrdinalIgnoreCase))
+                .Where(cookie => !string.IsNullOrEmpty(cookie.Name) && cookie.Domain.Contains(new Uri(ApiClient.Origin).Host, StringComparison.OrdinalIgnoreCase))
                 .Select(cookie => new CookieRecord
                 {
                     Name = cookie.Name,

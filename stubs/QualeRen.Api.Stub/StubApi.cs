@@ -358,6 +358,10 @@ public static partial class StubApi
             store.Accounts.Remove(user);
             foreach (var token in store.Sessions.Where(s => s.Value.AccountId == user.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(token);
             store.Posts.RemoveAll(p => p.AuthorId == user.Id);
+            // The other side's friends and follows simply lose the account.
+            store.FriendRequests.RemoveAll(r => r.From == user.Id || r.To == user.Id);
+            store.Friendships.RemoveWhere(f => f.Item1 == user.Id || f.Item2 == user.Id);
+            foreach (var account in store.Accounts) account.Following.Remove(user.Id);
             return Results.Json(new { ok = true, deleted = true });
         });
         Handle(api, "POST", "appeal", store, (context, body) =>

@@ -97,7 +97,7 @@ public sealed class StubStore
     public Dictionary<string, Session> Sessions { get; } = [];
     public List<Device> Devices { get; } = [];
     /// <summary>
-    /// Mail the server would send; tests read verification codes here.
+    /// Mail the server would send; tests read verification codes here, and Mail prints each one.
     /// </summary>
     public List<MailedCode> Outbox { get; } = [];
     public Dictionary<string, string> PendingCodes { get; } = [];
@@ -135,6 +135,8 @@ public sealed class StubStore
         var code = NewCode();
         PendingCodes[purpose + "|" + to] = code;
         Outbox.Add(new MailedCode(to, purpose, code));
+        // A person running the stand-in reads the mail here, as in a mail server's log.
+        Console.WriteLine($"mail to {to}, {purpose}: {code}");
         return code;
     }
 

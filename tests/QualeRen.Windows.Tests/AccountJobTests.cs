@@ -42,9 +42,9 @@ public class AccountJobTests
     }
 
     [Fact]
-    public async Task FollowAndAFriendRequestAccepted()
+    public async Task FollowAFriendRequestAcceptedAndTheFriendDeleted()
     {
-        var (ann, _) = await StubServer.SignUpAsync("mia");
+        var (ann, annEmail) = await StubServer.SignUpAsync("mia");
         var (bob, _) = await StubServer.SignUpAsync("ned");
         var annId = ann.Auth.CurrentUser!.Id;
         var bobId = bob.Auth.CurrentUser!.Id;
@@ -62,6 +62,15 @@ public class AccountJobTests
         await bob.Account.RespondFriendAsync(bobId, incoming.RequestId!, true);
         Assert.Equal(annId, Assert.Single((await bob.Account.FriendsAsync(bobId)).Friends).Id);
         Assert.Equal("friends", (await ann.Account.FindFriendAsync(annId, card.Uid.ToString()))!.Relation);
+
+        // A deleted account leaves its friend and the person it asked with working lists.
+        var (cyd, _) = await StubServer.SignUpAsync("cyd");
+        await ann.Account.RequestFriendAsync(annId, cyd.Auth.CurrentUser!.Handle!);
+        await ann.Account.SendDeleteAccountCodeAsync(annId);
+        await ann.Account.ConfirmDeleteAccountAsync(annId, StubServer.Code(annEmail, "delete")!);
+        Assert.Empty((await bob.Account.FriendsAsync(bobId)).Friends);
+        Assert.Empty((await cyd.Account.FriendsAsync(cyd.Auth.CurrentUser.Id)).Incoming);
+        Assert.Equal(0, (await bob.Account.ProfileFollowsAsync(bobId)).Followers);
     }
 
     [Fact]
