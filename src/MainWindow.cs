@@ -48,6 +48,7 @@ public sealed class MainWindow : Window
         _sidebar.BackRequested += (_, _) => Services.Navigation.GoBack();
         _frame.Navigated += (_, _) => _sidebar.IsBackEnabled = _frame.CanGoBack;
         Content = _sidebar;
+        _sidebar.ActualThemeChanged += (sender, _) => Brushes.ApplyPalette(sender.ActualTheme == ElementTheme.Dark);
         ApplyTheme(services.Settings.Theme);
         services.Navigation.Attach(_frame);
         services.Auth.SessionChanged += (_, _) => DispatcherQueue.TryEnqueue(UpdateChrome);
@@ -100,7 +101,10 @@ public sealed class MainWindow : Window
     public void ApplyTheme(AppearancePreference theme)
     {
         if (Content is FrameworkElement root)
+        {
             root.RequestedTheme = theme switch { AppearancePreference.Light => ElementTheme.Light, AppearancePreference.Dark => ElementTheme.Dark, _ => ElementTheme.Default };
+            Brushes.ApplyPalette(root.ActualTheme == ElementTheme.Dark);
+        }
     }
 
     private static NavigationViewItem Item(string label, Symbol icon, string route) => new() { Content = label, Icon = new SymbolIcon(icon), Tag = route };

@@ -78,7 +78,7 @@ public sealed partial class MessagesPage : Page
 
     private async void OnMarkAllReadClick(object sender, RoutedEventArgs e)
     {
-        await _viewModel.MarkAllReadAsync();
+        if (await _viewModel.MarkAllReadAsync()) App.CurrentApp.RefreshMessageAwareness();
         UpdateState();
     }
 

@@ -122,7 +122,7 @@ public sealed partial class SettingsPage : Page
                     await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
-                catch { followingToggle.IsOn = showFollowing; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); throw; }
+                catch { followingToggle.IsOn = showFollowing; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
             };
             followersToggle.Toggled += async (_, _) =>
             {
@@ -131,7 +131,7 @@ public sealed partial class SettingsPage : Page
                     await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
-                catch { followersToggle.IsOn = showFollowers; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); throw; }
+                catch { followersToggle.IsOn = showFollowers; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
             };
             visibilityCard.Children.Add(NativeForms.Hairline());
             visibilityCard.Children.Add(followingToggle);
@@ -196,9 +196,6 @@ public sealed partial class SettingsPage : Page
                     // switch stays enabled only while activity recording is on.
                     syncing = true; collectToggle.IsOn = prefs.CollectActivity; feedToggle.IsEnabled = prefs.CollectActivity; syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Save failed. Last confirmed settings were restored.", "保存失败，已恢复最后确认的设置。", "Error al guardar; se restauraron los últimos ajustes confirmados."), false);
-                    // The error is rethrown after the UI is restored and the failure status is
-                    // shown.
-                    throw;
                 }
             };
             feedToggle.Toggled += async (_, _) =>
@@ -215,7 +212,6 @@ public sealed partial class SettingsPage : Page
                 {
                     syncing = true; feedToggle.IsOn = prefs.PersonalizedFeed; syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Save failed. Last confirmed settings were restored.", "保存失败，已恢复最后确认的设置。", "Error al guardar; se restauraron los últimos ajustes confirmados."), false);
-                    throw;
                 }
             };
             foldToggle.Toggled += async (_, _) =>
@@ -232,7 +228,6 @@ public sealed partial class SettingsPage : Page
                 {
                     syncing = true; foldToggle.IsOn = prefs.FoldEarlier; syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Save failed. Last confirmed settings were restored.", "保存失败，已恢复最后确认的设置。", "Error al guardar; se restauraron los últimos ajustes confirmados."), false);
-                    throw;
                 }
             };
             curriculumBox.SelectionChanged += async (_, _) =>
@@ -258,7 +253,6 @@ public sealed partial class SettingsPage : Page
                     curriculumBox.SelectedItem = curriculumBox.Items.OfType<ComboBoxItem>().First(item => (string)item.Tag == prefs.Curriculum);
                     syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Save failed. Last confirmed settings were restored.", "保存失败，已恢复最后确认的设置。", "Error al guardar; se restauraron los últimos ajustes confirmados."), false);
-                    throw;
                 }
             };
 
