@@ -32,9 +32,9 @@ public sealed class NavigationService
     public void ShowMe() => Navigate(typeof(MePage));
 
     /// <summary>
-    /// This version has no encrypted-message page: messages open the inbox.
+    /// Direct messages; a handle opens its conversation. System notices are ShowSystemMessages.
     /// </summary>
-    public void ShowMessages(string? handle = null) => Navigate(typeof(MessagesPage));
+    public void ShowMessages(string? handle = null) => Navigate(typeof(DmPage), handle);
     public void ShowSystemMessages() => Navigate(typeof(MessagesPage));
     public void ShowFriends() => Navigate(typeof(FriendsPage));
     public void ShowSettings(string? category = null) => Navigate(typeof(SettingsPage), category);

@@ -7,15 +7,19 @@ namespace QualeRen.Windows.Tests;
 
 public class DmJobTests
 {
+    private static async Task<(AppServices, UserDto, AppServices, UserDto)> TwoWithKeysSyncedAtSignInAsync(string first, string second)
+    {
+        var (ann, _) = await StubServer.SignUpAsync(first);
+        var (bob, _) = await StubServer.SignUpAsync(second);
+        await DmService.SyncAccountKeyWithPasswordAsync(ann.Api, ann.Auth.CurrentUser!.Id, "correct horse");
+        await DmService.SyncAccountKeyWithPasswordAsync(bob.Api, bob.Auth.CurrentUser!.Id, "correct horse");
+        return (ann, ann.Auth.CurrentUser, bob, bob.Auth.CurrentUser);
+    }
+
     [Fact]
     public async Task KeysSyncedAtSignInLetTwoAccountsExchangeAndReadAMessage()
     {
-        var (ann, _) = await StubServer.SignUpAsync("sam");
-        var (bob, _) = await StubServer.SignUpAsync("tia");
-        var annUser = ann.Auth.CurrentUser!;
-        var bobUser = bob.Auth.CurrentUser!;
-        await DmService.SyncAccountKeyWithPasswordAsync(ann.Api, annUser.Id, "correct horse");
-        await DmService.SyncAccountKeyWithPasswordAsync(bob.Api, bobUser.Id, "correct horse");
+        var (ann, annUser, bob, bobUser) = await TwoWithKeysSyncedAtSignInAsync("sam", "tia");
 
         using var annDm = new DmService(ann.Api, ann.Auth, annUser.Id);
         await annDm.RefreshAsync();
@@ -35,6 +39,46 @@ public class DmJobTests
 
         await annDm.OpenAsync(bobUser.Handle!);
         Assert.NotNull(Assert.Single(annDm.Thread!.Messages).ReadAt);
+    }
+
+    [Fact]
+    public async Task ThePeerSeesEditsAndWithdrawalsWhileABlockOrAChangedKeyStopsSending()
+    {
+        var (ann, annUser, bob, bobUser) = await TwoWithKeysSyncedAtSignInAsync("vic", "wes");
+        using var annDm = new DmService(ann.Api, ann.Auth, annUser.Id);
+        await annDm.RefreshAsync();
+        await annDm.OpenAsync(bobUser.Handle!);
+        await annDm.SendAsync(new DmContent("first"));
+        await annDm.SendAsync(new DmContent("second"));
+        var (first, second) = (annDm.Thread!.Messages[0], annDm.Thread.Messages[1]);
+        await annDm.SendAsync(new DmContent("first, corrected", new DmReply(second.Id, "second")), editing: first);
+        await annDm.WithdrawAsync(second);
+
+        using var bobDm = new DmService(bob.Api, bob.Auth, bobUser.Id);
+        await bobDm.RefreshAsync();
+        await bobDm.OpenAsync(annUser.Handle!);
+        Assert.Equal(("first, corrected", second.Id), (bobDm.Plain[first.Id].Text, bobDm.Plain[first.Id].Reply!.Id));
+        Assert.NotNull(bobDm.Thread!.Messages.Single(m => m.Id == first.Id).EditedAt);
+        Assert.NotNull(bobDm.Thread.Messages.Single(m => m.Id == second.Id).WithdrawnAt);
+        Assert.False(bobDm.Plain.ContainsKey(second.Id));
+
+        // A block stops sending both ways until it is lifted.
+        await bobDm.PreferenceAsync("block", true);
+        await annDm.OpenAsync(bobUser.Handle!);
+        Assert.False(bobDm.CanSend || annDm.CanSend);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => annDm.SendAsync(new DmContent("hello?")));
+        await bobDm.PreferenceAsync("block", false);
+
+        // A new key on Bob's side warns Ann, who sends again only once she accepts it.
+        await bobDm.ResetKeyAsync("a new long passphrase", remember: false);
+        await annDm.OpenAsync(bobUser.Handle!);
+        Assert.True(annDm.KeyChanged);
+        Assert.False(annDm.CanSend);
+        annDm.AcceptChangedKey();
+        await annDm.SendAsync(new DmContent("to your new key"));
+        await bobDm.OpenAsync(annUser.Handle!);
+        Assert.Equal("to your new key", bobDm.Plain[bobDm.Thread!.Messages[^1].Id].Text);
+        Assert.False(bobDm.Plain.ContainsKey(first.Id));
     }
 
     [Fact]
