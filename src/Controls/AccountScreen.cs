@@ -157,7 +157,7 @@ public sealed class AccountScreen
             AccountId = _services.Auth.CurrentUser?.Id;
             await _render(token);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch (Exception error)
@@ -196,7 +196,7 @@ public sealed class AccountScreen
             await operation(account, token);
             _services.Account.RequireAccount(account, token);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch (Exception error)
@@ -282,7 +282,7 @@ public static class NativeForms
     /// Returns null when the key is missing or is not a Style, which leaves the control's default
     /// style in place.
     /// </summary>
-    public static Style? Style(string key) => Application.Current.Resources[key] as Style;
+    public static Style? Style(string key) => Application.Current.Resources.TryGetValue(key, out var style) ? style as Style : null;
 
     public static Button Button(string label, Func<Task> action, bool primary = false, bool danger = false)
     {
@@ -333,7 +333,7 @@ public static class NativeForms
         };
         // The mono font is applied only if the resource exists and is a FontFamily; otherwise the
         // default font is kept.
-        if (mono && Application.Current.Resources["MonoFontFamily"] is FontFamily family) label.FontFamily = family;
+        if (mono && Application.Current.Resources.TryGetValue("MonoFontFamily", out var font) && font is FontFamily family) label.FontFamily = family;
         return new Border
         {
             CornerRadius = new CornerRadius(999),

@@ -92,7 +92,7 @@ public static class NativeDocumentPolicy
         }
         return new DocumentDecision(DocumentAction.External,External:target);
     }
-    private static readonly System.Text.RegularExpressions.Regex ProfileRoute=new(@"^/(?:(?:zh-hans|zh-hant|zh|de|es|fr|ja|ko)/)?u/([A-Za-z0-9_&?!]{1,40})/?$",System.Text.RegularExpressions.RegexOptions.CultureInvariant|System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly System.Text.RegularExpressions.Regex ProfileRoute=new(@"^/(?:(?:zh-hans|zh-hant|zh|de|es|fr|ja|ko)/)?u/([A-Za-z0-9_-]{1,40})/?$",System.Text.RegularExpressions.RegexOptions.CultureInvariant|System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex PostRoute=new(@"^/(?:(?:zh-hans|zh-hant|zh|de|es|fr|ja|ko)/)?forum/posts/([0-9a-fA-F-]{36})/?$",System.Text.RegularExpressions.RegexOptions.CultureInvariant|System.Text.RegularExpressions.RegexOptions.Compiled);
     private static bool SafeExternal(System.Uri uri)
     {

@@ -60,9 +60,9 @@ public sealed record DmContent(string Text, DmReply? Reply = null)
 
             return new DmContent(raw[(split + 1)..], reply);
         }
-        catch (JsonException)
+        catch (Exception error) when (error is JsonException or InvalidOperationException)
         {
-            // A malformed header leaves the raw string, marker included, as text.
+            // A malformed or non-object header leaves the raw string, marker included, as text.
             return new DmContent(raw);
         }
     }

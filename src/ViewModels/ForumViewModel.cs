@@ -12,6 +12,7 @@ public sealed class ForumViewModel : ObservableObject
     private readonly AppServices _services;
     private bool _loading;
     private bool _loadingMore;
+    private bool _reloadAfterLoad;
     private bool _hasError;
     private bool _empty;
     private long? _cursor;
@@ -92,10 +93,13 @@ public sealed class ForumViewModel : ObservableObject
         bool refresh = false,
         CancellationToken cancellationToken = default)
     {
-        // Rejects re-entry while a load is in flight; a second call returns at once instead of
-        // queuing.
+        // A call while a load is in flight returns at once; the running load then loads once more
+        // so a scope, tag or search changed meanwhile is shown.
         if (_loading)
+        {
+            _reloadAfterLoad = true;
             return;
+        }
         if (_loaded && !refresh)
             return;
         // A new seed here gives a user refresh a fresh discover order; non-refresh loads keep the
@@ -176,6 +180,11 @@ public sealed class ForumViewModel : ObservableObject
         finally
         {
             IsLoading = false;
+        }
+        if (_reloadAfterLoad)
+        {
+            _reloadAfterLoad = false;
+            await LoadAsync(refresh: true, cancellationToken);
         }
     }
 

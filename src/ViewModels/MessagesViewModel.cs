@@ -120,7 +120,7 @@ public sealed class MessagesViewModel : ObservableObject
     /// vis page or a user page, optionally under zh or es.
     /// </summary>
     private static readonly Regex UrlExtractor = new(
-        "https://[^\\s)\"'<>]+|/(?:(?:zh|es)/)?(?:forum/posts/[0-9a-fA-F-]{36}|vis/[a-z][a-z0-9_]{1,63}|u/[A-Za-z0-9_&?!]{1,40})",
+        "https://[^\\s)\"'<>]+|/(?:(?:zh|es)/)?(?:forum/posts/[0-9a-fA-F-]{36}|vis/[a-z][a-z0-9_]{1,63}|u/[A-Za-z0-9_-]{1,40})",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private MessageItem ToItem(MessageDto message)
     {

@@ -39,6 +39,7 @@ public class DmJobTests
 
         await annDm.OpenAsync(bobUser.Handle!);
         Assert.NotNull(Assert.Single(annDm.Thread!.Messages).ReadAt);
+        Assert.Equal("\x01[1]\nhi", DmContent.Decode("\x01[1]\nhi").Text);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using QualeRen.Windows.Helpers;
 using QualeRen.Windows.Models;
 using QualeRen.Windows.Services;
+using QualeRen.Windows.ViewModels;
 using Xunit;
 
 namespace QualeRen.Windows.Tests;
@@ -25,6 +26,12 @@ public class ForumJobTests
         Assert.Empty(await services.Forum.SearchAsync("q"));
         await services.Forum.ToggleReactionAsync(post.Id, "like", true);
         Assert.Contains(await services.Forum.GetTrendingAsync(10), t => t.Id == post.Id);
+
+        var forum = new ForumViewModel(services);
+        var loading = forum.LoadAsync(refresh: true);
+        await forum.FilterByTagAsync("astro");
+        await loading;
+        Assert.Equal(post.Id, Assert.Single(forum.Posts).Id);
     }
 
     [Fact]

@@ -53,6 +53,9 @@ public class NativeDocumentPolicyTests
         Assert.Equal((DocumentAction.Lesson, "animal_cell"), (lesson.Action, lesson.LessonId));
         var profile = Open("https://qualeren.com/u/ana");
         Assert.Equal((DocumentAction.Profile, "ana"), (profile.Action, profile.AccountId));
+        var hyphenated = Open("https://qualeren.com/u/ana-b");
+        Assert.Equal((DocumentAction.Profile, "ana-b"), (hyphenated.Action, hyphenated.AccountId));
+        Assert.Equal(DocumentAction.External, Open("https://qualeren.com/u/a&b!").Action);
         Assert.Equal(DocumentAction.Post, Open($"https://qualeren.com/forum/posts/{Post}").Action);
         Assert.Equal(DocumentAction.External, Open("https://example.org/paper").Action);
         Assert.Equal(DocumentAction.Blocked, Open("http://example.org/paper").Action);
