@@ -55,7 +55,7 @@ public sealed partial class SettingsPage:Page{
                     
                     _detailPane.Children.Add(NativeForms.Card(T("AI Usage & Banked Resets","AI 额度与重置券","Uso de IA y reinicios"),aiUsagePanel));
                 }
-            }catch{}
+            }catch when(!token.IsCancellationRequested){}
         }
         
         // 2. Data Backup
@@ -76,7 +76,7 @@ public sealed partial class SettingsPage:Page{
         var policies=new[]{(T("Privacy","隐私政策","Privacidad"),"/privacy"),(T("Terms","服务条款","Términos"),"/terms"),(T("AI Use","AI 使用规范","Uso de IA"),"/ai-use"),(T("UGC Policy","社区内容规范","Contenido UGC"),"/policies/ugc"),(T("DMCA","版权与 DMCA","DMCA"),"/policies/dmca"),(T("Tutorial","使用指南","Tutorial"),"/tutorial"),(T("About","关于我们","Acerca de"),"/about")};
         for(int i=0;i<policies.Length;i++)
         {
-            policyGrid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+            if(i%3==0)policyGrid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
             // Copying the entry gives each button's closure its own tuple, so each button opens
             // its own path.
             var p=policies[i];

@@ -146,10 +146,10 @@ public sealed class ProfileBannerView : Grid
         _dragging = true;
         CapturePointer(e.Pointer);
         _dragStart = e.GetCurrentPoint(this).Position;
-        _startX = _x;
-        _startY = _y;
         // A press jumps focus to the tapped point; later moves are measured from this press.
         ApplyPointFocus(_dragStart);
+        _startX = _x;
+        _startY = _y;
         e.Handled = true;
     }
 

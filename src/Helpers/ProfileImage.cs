@@ -153,8 +153,8 @@ public static class ProfileImage
         // Fractions are relative to the displayed image, so they carry over to any decode size;
         // the lower bound of 0.05 keeps the crop from collapsing and the upper bound keeps it
         // inside the right edge.
-        var normalizedWidth = Math.Clamp(viewportSize / displayedWidth, 0.05, 1 - normalizedX);
-        var normalizedHeight = Math.Clamp(viewportSize / displayedHeight, 0.05, 1 - normalizedY);
+        var normalizedWidth = Math.Min(Math.Max(viewportSize / displayedWidth, 0.05), 1 - normalizedX);
+        var normalizedHeight = Math.Min(Math.Max(viewportSize / displayedHeight, 0.05), 1 - normalizedY);
         return await EncodeBoundedJpegAsync(file, outputSize, (normalizedX, normalizedY, normalizedWidth, normalizedHeight), token);
     }
 

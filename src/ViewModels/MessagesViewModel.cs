@@ -58,7 +58,7 @@ public sealed class MessagesViewModel : ObservableObject
             await _services.Auth.EnsureInitializedAsync();
             // Signed out: the list is cleared and IsEmpty stays false, so the view shows no "no
             // messages" state for a guest.
-            if (!_services.Auth.IsSignedIn) { Messages.Clear(); Unread = 0; IsEmpty = false; return; }
+            if (!_services.Auth.IsSignedIn) { Messages.Clear(); _cursor = ""; OnPropertyChanged(nameof(HasMore)); Unread = 0; IsEmpty = false; return; }
             // A null cursor asks for the first page; the list is replaced only after the call
             // succeeds, so a failed refresh keeps the old messages.
             var response = await _services.Messages.GetAsync(null, cancellationToken);
@@ -81,7 +81,7 @@ public sealed class MessagesViewModel : ObservableObject
     {
         // Pages are appended in order; an overlapping call would request the same cursor twice and
         // duplicate items.
-        if (IsLoadingMore || !HasMore) return;
+        if (IsLoading || IsLoadingMore || !HasMore) return;
         IsLoadingMore = true;
         try
         {

@@ -135,12 +135,11 @@ namespace QualeRen.Windows.ViewModels
         {
             IsLoading = true;
             HasError = false;
+            NotFound = false;
             ErrorMessage = "";
             try
             {
                 var post = await _services.Forum.GetPostAsync(id, cancellationToken);
-                // NotFound is set only here and never reset, so a later successful load on the
-                // same instance keeps it true.
                 if (post is null)
                 {
                     HasError = true;

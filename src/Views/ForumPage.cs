@@ -14,6 +14,8 @@ namespace QualeRen.Windows.Views
             // through DataContext.
             _viewModel = new global::QualeRen.Windows.ViewModels.ForumViewModel(App.CurrentApp.Services);
             DataContext = _viewModel;
+            // The loading overlay and the load-more button follow each load as it starts and ends.
+            _viewModel.PropertyChanged += (_, args) => { if (args.PropertyName == nameof(_viewModel.IsLoading)) UpdateState(); };
             // The tooltip text comes from the view model's localized strings.
             global::Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(RefreshBtn, _viewModel.L.Refresh);
         }

@@ -194,7 +194,8 @@ public sealed class ProfilePage : Page
                     handleStatus.Foreground = Brushes.Resource(result.Available ? "SuccessBrush" : "DangerBrush");
                 }
             }
-            catch (OperationCanceledException) { }
+            // A failed check, like a cancelled one, leaves the status line as it was.
+            catch { }
         };
         var birth = new CalendarDatePicker { Header = T("Date of birth (optional)", "出生日期（选填）", "Fecha de nacimiento (opcional)"),
             MinDate = new DateTimeOffset(1900, 1, 1, 0, 0, 0, TimeSpan.Zero), MaxDate = DateTimeOffset.Now.AddYears(-13),

@@ -80,13 +80,13 @@ public sealed partial class SettingsPage : Page
         var accountId = _accountId;
         user = _services.Auth.CurrentUser!;
         ProfileDto? profile = null;
-        // A failed profile fetch is swallowed on purpose; the page still renders from the cached
-        // user.
+        // A failed profile fetch is swallowed on purpose, unless this load was cancelled; the page
+        // still renders from the cached user.
         try
         {
             profile = await _services.Account.ProfileAsync(accountId, token);
         }
-        catch
+        catch when (!token.IsCancellationRequested)
         {
         }
 
@@ -123,7 +123,7 @@ public sealed partial class SettingsPage : Page
             // A null code is sent as an empty string.
             stack.Children.Add(AccountToggle(T("Receive QualeRen announcements by email", "接收 QualeRen 邮件公告", "Recibir anuncios de QualeRen por correo"), subscription.Subscribed, async (code, value, ct) => await _services.Account.SetEmailSubscriptionAsync(code ?? "", value, ct)));
         }
-        catch
+        catch when (!token.IsCancellationRequested)
         {
         }
         _detailPane.Children.Add(NativeForms.Card(T("Email & Verification", "邮箱与验证", "Correo y verificación"), stack));

@@ -114,30 +114,36 @@ public sealed partial class SettingsPage : Page
 
             var followingToggle = new ToggleSwitch { Header = T("Show accounts I follow on my public profile", "在公开主页展示我的关注列表", "Mostrar a quiénes sigo en mi perfil público"), IsOn = showFollowing };
             var followersToggle = new ToggleSwitch { Header = T("Show my followers on my public profile", "在公开主页展示我的粉丝列表", "Mostrar mis seguidores en mi perfil público"), IsOn = showFollowers };
+            // Set while a failed save is rolled back, so the restored value sends no second save.
+            var restoring = false;
             followingToggle.Toggled += async (_, _) =>
             {
+                if (restoring) return;
                 try
                 {
-                    // Each update sends both flags together.
+                    // Each update sends both flags together, and both become the confirmed values.
                     await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
+                    (showFollowing, showFollowers) = (followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
-                catch { followingToggle.IsOn = showFollowing; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
+                catch { restoring = true; followingToggle.IsOn = showFollowing; restoring = false; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
             };
             followersToggle.Toggled += async (_, _) =>
             {
+                if (restoring) return;
                 try
                 {
                     await _services.Account.SetFollowPrivacyAsync(accountId, followingToggle.IsOn, followersToggle.IsOn);
+                    (showFollowing, showFollowers) = (followingToggle.IsOn, followersToggle.IsOn);
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
-                catch { followersToggle.IsOn = showFollowers; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
+                catch { restoring = true; followersToggle.IsOn = showFollowers; restoring = false; App.CurrentApp.Shell.ShowStatus(T("Save failed. No changes were made.", "保存失败，未进行更改。", "No se guardó; no se realizaron cambios."), false); }
             };
             visibilityCard.Children.Add(NativeForms.Hairline());
             visibilityCard.Children.Add(followingToggle);
             visibilityCard.Children.Add(followersToggle);
         }
-        catch { }
+        catch when (!token.IsCancellationRequested) { }
         _detailPane.Children.Add(NativeForms.Card(
             T("Visibility & Language Filtering", "可见性与语言过滤", "Visibilidad y filtro de idioma"),
             visibilityCard));
@@ -241,16 +247,15 @@ public sealed partial class SettingsPage : Page
                 {
                     var updated = (await _services.Account.SetPersonalizationAsync(accountId, "curriculum", selection)).Preferences;
                     syncing = true; prefs = updated;
-                    // First throws if the server returns a curriculum that is not one of the three
-                    // tags listed above.
-                    curriculumBox.SelectedItem = curriculumBox.Items.OfType<ComboBoxItem>().First(item => (string)item.Tag == prefs.Curriculum);
+                    // A curriculum outside the three tags above leaves no selection.
+                    curriculumBox.SelectedItem = curriculumBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == prefs.Curriculum);
                     syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Updated", "已更新", "Actualizado"));
                 }
                 catch
                 {
                     syncing = true;
-                    curriculumBox.SelectedItem = curriculumBox.Items.OfType<ComboBoxItem>().First(item => (string)item.Tag == prefs.Curriculum);
+                    curriculumBox.SelectedItem = curriculumBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == prefs.Curriculum);
                     syncing = false;
                     App.CurrentApp.Shell.ShowStatus(T("Save failed. Last confirmed settings were restored.", "保存失败，已恢复最后确认的设置。", "Error al guardar; se restauraron los últimos ajustes confirmados."), false);
                 }
@@ -261,7 +266,7 @@ public sealed partial class SettingsPage : Page
                 collectToggle, feedToggle, foldToggle, curriculumBox,
                 NativeForms.Button(T("Clear recommendation history", "清除推荐历史", "Borrar historial de recomendaciones"), ClearRecommendationHistoryAsync)));
         }
-        catch { }
+        catch when (!token.IsCancellationRequested) { }
 
         var surveyStack = NativeForms.Stack(NativeForms.Text(T("View or manage your saved STEM learning profile assessments.", "查看或管理已保存的 STEM 学习画像测评记录。", "Consulta o gestiona tus evaluaciones guardadas del perfil STEM."), "BodyMutedText"));
         // If the survey history can't be loaded, the card shows only the intro text and the open
@@ -287,11 +292,16 @@ public sealed partial class SettingsPage : Page
                         // Cancelling the dialog changes nothing.
                         if (!await NativeForms.ConfirmAsync(this, T("Delete record?", "确认删除？", "¿Eliminar registro?"), T("Delete this survey record?", "删除此测评记录？", "¿Eliminar este registro?"), T("Delete", "删除", "Eliminar"), T("Cancel", "取消", "Cancelar")))
                             return;
-                        await _services.Account.DeleteStemSurveyAsync(accountId, rec.Id, token);
-                        await App.CurrentApp.RefreshProfileDataAsync();
-                        // The whole privacy section is rebuilt, on a cleared pane, so the list
-                        // reflects the deletion.
-                        await LoadCategoryAsync();
+                        // A failed delete is shown in the status banner instead of leaving the
+                        // click handler.
+                        await RunGuardedAsync(async (id, ct) =>
+                        {
+                            await _services.Account.DeleteStemSurveyAsync(id, rec.Id, ct);
+                            await App.CurrentApp.RefreshProfileDataAsync();
+                            // The whole privacy section is rebuilt, on a cleared pane, so the list
+                            // reflects the deletion.
+                            await LoadCategoryAsync();
+                        });
                     })!;
                     Grid.SetColumn(delBtn, 1);
                     row.Children.Add(delBtn);
@@ -303,7 +313,7 @@ public sealed partial class SettingsPage : Page
                 surveyStack.Children.Add(NativeForms.Text(T("No saved STEM survey records yet.", "还没有保存过 STEM 测评记录。", "Aún no hay evaluaciones STEM guardadas."), "MetaText"));
             }
         }
-        catch { }
+        catch when (!token.IsCancellationRequested) { }
         surveyStack.Children.Add(NativeForms.Button(T("Open STEM Profile Survey", "打开 STEM 画像测评", "Abrir encuesta STEM"), OpenDataPrivacyAsync));
         _detailPane.Children.Add(NativeForms.Card(
             T("STEM Profile Survey", "STEM 学习画像测评", "Perfil STEM"), surveyStack));
