@@ -161,7 +161,7 @@ public sealed class NativeNotifications : IDisposable
                 Show("system", T("You have a new notification. Open QualeRen to read it.", "你收到了一条新通知，打开 QualeRen 查看。", "Tienes una nueva notificación. Abre QualeRen para leerla."));
             SetStatus(T("Checking for new messages every 45 seconds while the app runs.", "应用运行时每 45 秒检查一次新消息。", "Comprobando mensajes nuevos cada 45 segundos mientras la app está abierta."));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch

@@ -69,7 +69,7 @@ public sealed partial class CatalogPage : Page
         {
             await _viewModel.RefreshCatalogAsync(_lifetime.Token).ConfigureAwait(true);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {
         }
         catch

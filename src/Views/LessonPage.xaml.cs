@@ -115,7 +115,7 @@ public sealed partial class LessonPage : Page
             token.ThrowIfCancellationRequested();
             lesson = models.FirstOrDefault(candidate => candidate.Id == id);
         }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
         catch (ApiException exception)
         {
             if (!token.IsCancellationRequested) ShowError(exception.Message);
