@@ -43,10 +43,10 @@ public static class DmCrypto
         var priv = key.ExportPkcs8PrivateKey();
         try
         {
-            var sealed_ = Encrypt(priv, wrapKey, "qualeren-dm-key|" + user);
+            var envelope = Encrypt(priv, wrapKey, "qualeren-dm-key|" + user);
             return new Created(new SealedKey(
                 Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
-                sealed_.Ciphertext, Convert.ToBase64String(salt), sealed_.Iv, 600_000), priv);
+                envelope.Ciphertext, Convert.ToBase64String(salt), envelope.Iv, 600_000), priv);
         }
         finally { CryptographicOperations.ZeroMemory(wrapKey); }
     }
@@ -59,9 +59,9 @@ public static class DmCrypto
         var wrapKey = WrapKey(newPassphrase, salt, 600_000);
         try
         {
-            var sealed_ = Encrypt(privateKey, wrapKey, "qualeren-dm-key|" + user);
-            return new SealedKey(publicKey, sealed_.Ciphertext,
-                Convert.ToBase64String(salt), sealed_.Iv, 600_000);
+            var envelope = Encrypt(privateKey, wrapKey, "qualeren-dm-key|" + user);
+            return new SealedKey(publicKey, envelope.Ciphertext,
+                Convert.ToBase64String(salt), envelope.Iv, 600_000);
         }
         finally { CryptographicOperations.ZeroMemory(wrapKey); }
     }

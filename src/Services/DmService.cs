@@ -100,10 +100,10 @@ public sealed class DmService : IDisposable
                 var sealedKey = created.Sealed;
                 var mode = wrapMode == "account" ? "account" : "custom";
                 var accountKeyPkcs8 = mode == "account" ? Convert.ToBase64String(created.PrivateKey) : null;
-                var created_key = (await Post<DmKeyResponse>("api/dm/keys", new { sealedKey.PublicKey, sealedKey.WrappedKey, sealedKey.WrapSalt, sealedKey.WrapIv, sealedKey.WrapIterations, wrapMode = mode, accountKeyPkcs8, replacesKeyId = (string?)null }))?.Key;
-                if (created_key?.PublicKey != sealedKey.PublicKey) throw new CryptographicException("The message key changed.");
+                var createdKey = (await Post<DmKeyResponse>("api/dm/keys", new { sealedKey.PublicKey, sealedKey.WrappedKey, sealedKey.WrapSalt, sealedKey.WrapIv, sealedKey.WrapIterations, wrapMode = mode, accountKeyPkcs8, replacesKeyId = (string?)null }))?.Key;
+                if (createdKey?.PublicKey != sealedKey.PublicKey) throw new CryptographicException("The message key changed.");
                 usable = created.PrivateKey;
-                current = created_key;
+                current = createdKey;
             }
             catch
             {

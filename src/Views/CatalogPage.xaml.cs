@@ -3,7 +3,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
-using WindowsUi = Microsoft.UI.Xaml;
 
 namespace QualeRen.Windows.Views;
 

@@ -12,7 +12,6 @@ using System.Net;
 using System.Text;
 using Windows.Foundation;
 using Windows.Storage.Streams;
-using CoreEnv = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
 
 namespace QualeRen.Windows.Views;
 
@@ -210,7 +209,7 @@ public sealed partial class LessonPage : Page
             var directory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "QualeRen", "WebView2Offline");
-            var environment = await CoreEnv.CreateWithOptionsAsync(null, directory, null);
+            var environment = await CoreWebView2Environment.CreateWithOptionsAsync(null, directory, null);
             token.ThrowIfCancellationRequested();
             var options = environment.CreateCoreWebView2ControllerOptions();
             options.ProfileName = "PublicLessons";

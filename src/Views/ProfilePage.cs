@@ -66,7 +66,7 @@ public sealed class ProfilePage : Page
         // e.g. (30, 70) saved as X 30, Y 70.
         banner.FocusChanged += (_, pt) =>
         {
-            focusX = pt.Item1; focusY = pt.Item2;
+            focusX = pt.X; focusY = pt.Y;
             focusLabel.Text = T($"Focal point: {Math.Round(focusX)}% × {Math.Round(focusY)}%",
                 $"当前焦点：{Math.Round(focusX)}% × {Math.Round(focusY)}%",
                 $"Foco: {Math.Round(focusX)}% × {Math.Round(focusY)}%");

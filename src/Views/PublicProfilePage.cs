@@ -93,11 +93,11 @@ public sealed class PublicProfilePage : Page
             // Passing no kind fetches just the counts; a failure leaves follows null and the count
             // buttons are not shown.
             try { follows = await _services.Account.ProfileFollowsAsync(userId, null, 0, token); } catch { /* best-effort */ }
-            if (_screen.AccountId is { } meId1 && !isSelf)
+            if (_screen.AccountId is { } viewerId && !isSelf)
             {
                 // Follow state is never queried for yourself, so isFollowing stays false on your
                 // own page.
-                try { var state = await _services.Account.FollowsStateAsync(meId1, token); isFollowing = state.Following.Contains(userId); } catch { /* ignore */ }
+                try { var state = await _services.Account.FollowsStateAsync(viewerId, token); isFollowing = state.Following.Contains(userId); } catch { /* ignore */ }
             }
         }
 
@@ -123,8 +123,8 @@ public sealed class PublicProfilePage : Page
         {
             // Each count only appears when the server returned it, so a hidden count leaves its
             // button out instead of showing zero.
-            if (follows.Following is int fGot) countsRow.Children.Add(NativeForms.Button($"{fGot} " + T("Following", "关注", "Siguiendo"), async () => await ShowFollowListDialogAsync(userId, "following", T("Following", "关注列表", "Siguiendo"))));
-            if (follows.Followers is int fBy) countsRow.Children.Add(NativeForms.Button($"{fBy} " + T("Followers", "粉丝", "Seguidores"), async () => await ShowFollowListDialogAsync(userId, "followers", T("Followers", "粉丝列表", "Seguidores"))));
+            if (follows.Following is int followingCount) countsRow.Children.Add(NativeForms.Button($"{followingCount} " + T("Following", "关注", "Siguiendo"), async () => await ShowFollowListDialogAsync(userId, "following", T("Following", "关注列表", "Siguiendo"))));
+            if (follows.Followers is int followerCount) countsRow.Children.Add(NativeForms.Button($"{followerCount} " + T("Followers", "粉丝", "Seguidores"), async () => await ShowFollowListDialogAsync(userId, "followers", T("Followers", "粉丝列表", "Seguidores"))));
         }
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
