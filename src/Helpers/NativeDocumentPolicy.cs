@@ -11,7 +11,7 @@ public static class NativeDocumentPolicy
     public static System.Uri Location(string account, string locale, string theme, string? postId=null, bool edit=false, string? kind=null, string? editLanguage=null)
     {
         if (string.IsNullOrEmpty(account) || account.Length>128) throw new System.ArgumentException("Invalid account.");
-        if (postId is not null && !System.Guid.TryParseExact(postId,"D",out var publicationId)) throw new System.ArgumentException("Invalid post.");
+        if (postId is not null && !System.Guid.TryParseExact(postId,"D",out _)) throw new System.ArgumentException("Invalid post.");
         if (edit && account=="anonymous") throw new System.ArgumentException("Editing requires an account.");
         if (kind is not null && kind is not "post" and not "article") throw new System.ArgumentException("Invalid publication kind.");
         if (editLanguage is not null && editLanguage is not "en" and not "zh") throw new System.ArgumentException("Invalid publication language.");

@@ -30,7 +30,7 @@ public sealed class ManagementPage : Page
             RenderAsync,
             T("AUTHOR STUDIO", "创作工作台", "ESTUDIO DEL AUTOR"), 960);
 
-        ((Panel)_screen.HeaderActions).Children.Add(NativeForms.Button(
+        _screen.HeaderActions.Children.Add(NativeForms.Button(
             T("Write article", "写文章", "Escribir artículo"),
             () =>
             {
@@ -45,7 +45,7 @@ public sealed class ManagementPage : Page
                 }
                 return Task.CompletedTask;
             }));
-        ((Panel)_screen.HeaderActions).Children.Add(NativeForms.Button(
+        _screen.HeaderActions.Children.Add(NativeForms.Button(
             T("Write post", "发帖", "Escribir nota"),
             () =>
             {

@@ -106,7 +106,7 @@ private Task ClearRecommendationHistoryAsync() => RunGuardedAsync(ClearRecommend
 
 private async Task ClearRecommendationHistoryCoreAsync(string id, CancellationToken ct)
 {
-    await _services.Account.SetPersonalizationAsync(id, "clearHistory", (object)true, ct);
+    await _services.Account.SetPersonalizationAsync(id, "clearHistory", true, ct);
     ShowStatus(T("Recommendation history cleared.", "推荐历史已清除。", "Historial borrado."));
 }
 
