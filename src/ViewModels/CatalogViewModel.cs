@@ -331,7 +331,7 @@ public sealed class CatalogViewModel : ObservableObject
     {
         try
         {
-            var resource = await _services.Catalog.Offline.ReadAsync("https://offline.qualeren.invalid" + path, "GET");
+            var resource = await _services.Catalog.Offline.ReadAsync(OfflineLibrary.Origin + path, "GET");
             if (resource is null || !resource.Type.StartsWith("image/", StringComparison.Ordinal)) return;
             using var stream = new MemoryStream(resource.Bytes, false).AsRandomAccessStream();
             if (resource.Type == "image/svg+xml")
@@ -377,7 +377,7 @@ public sealed class CatalogViewModel : ObservableObject
         var track = _services.Catalog.GetTracks().FirstOrDefault(t => t.Id == model.TrackId)?.Title ?? model.Track;
         // The raster preview is preferred over Preview when both exist.
         var rawPreview = !string.IsNullOrWhiteSpace(model.PreviewRaster) ? model.PreviewRaster : model.Preview;
-        var isBundledPreview = _services.Catalog.Offline.HasResource("https://offline.qualeren.invalid" + rawPreview);
+        var isBundledPreview = _services.Catalog.Offline.HasResource(OfflineLibrary.Origin + rawPreview);
         var title = CatalogService.Title(model, lang);
         var item = new CatalogItem
         {
